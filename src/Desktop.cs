@@ -109,8 +109,9 @@ internal class Desktop : Form {
       double widthRatio = main ? 0.89 : 0.68, heightRatio = main ? 0.90 : 0.80;
       double left = (1.0 - widthRatio) / 2.0, top = (1.0 - heightRatio) / 2.0;
       if (key != null) {
-        // Placement is stored as ten-thousandths of the working area. For example, a saved Width
-        // of 8900 on a 1920-pixel-wide area gives 1708 pixels.
+        // Placement is stored as ten-thousandths of the working area, and rounded back to pixels so
+        // that a saved placement returns unchanged. For example, a saved Width of 8900 on a
+        // 1920-pixel-wide area gives 1709 pixels.
         widthRatio = ((int)key.GetValue("Width", (int)(widthRatio * 10000.0))) / 10000.0;
         heightRatio = ((int)key.GetValue("Height", (int)(heightRatio * 10000.0))) / 10000.0;
         left = ((int)key.GetValue("Left", (int)(left * 10000.0))) / 10000.0;
@@ -118,10 +119,10 @@ internal class Desktop : Form {
       }
       // Size is kept between a minimum of 480 × 350 and the working area, and the position is
       // clamped so the whole window stays on that screen.
-      int width = Math.Min(work.Width, Math.Max(480, (int)(work.Width * widthRatio)));
-      int height = Math.Min(work.Height, Math.Max(350, (int)(work.Height * heightRatio)));
-      Bounds = new Rectangle(work.X + Math.Max(0, Math.Min(work.Width - width, (int)(left * work.Width))),
-                             work.Y + Math.Max(0, Math.Min(work.Height - height, (int)(top * work.Height))), width, height);
+      int width = Math.Min(work.Width, Math.Max(480, (int)Math.Round(work.Width * widthRatio)));
+      int height = Math.Min(work.Height, Math.Max(350, (int)Math.Round(work.Height * heightRatio)));
+      Bounds = new Rectangle(work.X + Math.Max(0, Math.Min(work.Width - width, (int)Math.Round(left * work.Width))),
+                             work.Y + Math.Max(0, Math.Min(work.Height - height, (int)Math.Round(top * work.Height))), width, height);
       if (key != null && ((int)key.GetValue("Maximized", 0)) == 1) WindowState = FormWindowState.Maximized;
     }
   }
