@@ -75,7 +75,7 @@ namespace Microsoft.Web.WebView2.Core {
     public void Navigate(string uri) {
       CoreWebView2NavigationStartingEventArgs e = new CoreWebView2NavigationStartingEventArgs(uri);
       NavigationStarting?.Invoke(this, e);
-      if (!e.Cancel) view.Page = uri;
+      if (!e.Cancel) view.TakePage(uri);
     }
 
     public void PostWebMessageAsString(string text) {
@@ -94,9 +94,11 @@ namespace Microsoft.Web.WebView2.WinForms {
     public CoreWebView2 CoreWebView2 { get; private set; }
     public double ZoomFactor { get; set; } = 1.0;
 
-    // Taking a page sets the address that the page's fetch resolves against.
-    internal string Page {
-      set { page = value; Invalidate(); ExecuteScriptAsync("location=" + new JavaScriptSerializer().Serialize(value)); }
+    // Taking a page also sets the address that the page's fetch resolves against.
+    internal void TakePage(string address) {
+      page = address;
+      Invalidate();
+      ExecuteScriptAsync("location=" + new JavaScriptSerializer().Serialize(address));
     }
 
     public Task EnsureCoreWebView2Async(CoreWebView2Environment environment) {

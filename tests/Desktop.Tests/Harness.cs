@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,7 +31,11 @@ public sealed class Service : IDisposable {
     Harness.Until(() => File.Exists(Path.Combine(Harness.Profile, "instance.json"))).Wait();
   }
 
-  public void Dispose() { process.Kill(); process.Dispose(); }
+  public void Dispose() {
+    process.Kill();
+    process.Dispose();
+    Directory.Delete(Harness.Root, true);
+  }
 }
 
 [CollectionDefinition("desktop")]
@@ -41,8 +47,10 @@ static class Harness {
 
   internal static string Profile => Path.Combine(Environment.GetEnvironmentVariable("LOCALAPPDATA"), "BriririoCloudClient");
 
+  internal static readonly string Root = Path.Combine(Path.GetTempPath(), "desktop-tests-" + Guid.NewGuid().ToString("N"));
+
   internal static string Fresh() {
-    string folder = Path.Combine(Path.GetTempPath(), "desktop-tests-" + Guid.NewGuid().ToString("N"));
+    string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
     Directory.CreateDirectory(folder);
     return folder;
   }
@@ -104,6 +112,19 @@ static class Harness {
     window.Show();
     await (Task)Call(window, "Open", await (Task<string>)Call(null, "Entry"));
     return window;
+  }
+
+  // Closes the window as its user does, with the caption's close button, and takes a choice of the
+  // exit panel: 0 to the tray, 1 pause and exit, 2 stay.
+  internal static async Task Choose(Desktop window, int choice) {
+    Get<Button>(window, "closeControl").PerformClick();
+    ExitPanel panel = null;
+    await Until(() => (panel = window.OwnedForms.OfType<ExitPanel>().FirstOrDefault()) != null);
+    panel.Controls.OfType<Button>().ElementAt(choice).PerformClick();
+  }
+
+  internal static CoreWebView2 Core(Desktop window) {
+    return Get<WebView2>(window, "view").CoreWebView2;
   }
 
   internal static object Call(object target, string name, params object[] arguments) {

@@ -69,10 +69,7 @@ public class ServiceTests {
     try {
       Harness.OnUi(async () => {
         Desktop window = await Harness.OpenMain();
-        Harness.Get<Button>(window, "closeControl").PerformClick();
-        ExitPanel panel = null;
-        await Harness.Until(() => (panel = window.OwnedForms.OfType<ExitPanel>().FirstOrDefault()) != null);
-        panel.Controls.OfType<Button>().ElementAt(1).PerformClick();
+        await Harness.Choose(window, 1);
         await Harness.Until(() => window.IsDisposed);
         string jobs = File.ReadAllText(Desk);
         Assert.Equal(2, Regex.Matches(jobs, "已暂停").Count);
