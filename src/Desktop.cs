@@ -457,7 +457,7 @@ internal class Desktop : Form {
       if (ClientRectangle.Contains(p) && p.Y < Scaled(44)) {
         // The close and minimize buttons are tested before the crumb, and the maximize button
         // after it. Any other point in the row drags the window.
-        int hit = 2; if (closeControl.Bounds.Contains(p)) hit = CloseButton; else if (minControl.Bounds.Contains(p)) hit = MinButton;
+        int hit = Caption; if (closeControl.Bounds.Contains(p)) hit = CloseButton; else if (minControl.Bounds.Contains(p)) hit = MinButton;
         else if (taskCrumb.Visible && taskCrumb.Bounds.Contains(p)) hit = ClientHit; else if (maxControl.Bounds.Contains(p)) hit = MaxButton; else if (!IsZoomed(Handle) && p.Y < Scaled(4)) hit = TopEdge;
         m.Result = (IntPtr)hit; return;
       }
