@@ -389,7 +389,7 @@ internal class Desktop : Form {
     if (!string.IsNullOrEmpty(language)) captionLanguage = language;
     bool english = language == "en", hant = language == "zh-Hant";
     brandLabel = english ? "Xunsuo" : (hant ? "尋索工作台" : "寻索工作台");
-    maxLabel = english ? "Maximize" : (hant ? "最大化" : "最大化");
+    maxLabel = english ? "Maximize" : "最大化";
     restoreLabel = english ? "Restore" : (hant ? "還原" : "还原");
     minControl.Text = minControl.AccessibleName = english ? "Minimize" : "最小化";
     closeControl.Text = closeControl.AccessibleName = english ? "Close" : (hant ? "關閉" : "关闭");
