@@ -41,7 +41,7 @@ internal class Desktop : Form {
             MinimizeCommand = 0xF020, MaximizeCommand = 0xF030, RestoreCommand = 0xF120, CloseCommand = 0xF060;
   readonly Color pine = Color.FromArgb(20, 58, 51);
   LinkLabel taskCrumb;
-  Label crumbName;
+  Label workTitle;
   ToolTip frameTips;
   FrameButton minControl, maxControl, closeControl;
   [StructLayout(LayoutKind.Sequential)]
@@ -237,7 +237,7 @@ internal class Desktop : Form {
       catch (Exception) { MessageBox.Show(window, "请检查工作台安装文件是否完整，并重新打开软件。", "无法启动寻索"); window.Close(); }
     };
     // The named mutex is held for the whole message loop.
-    using (Mutex process = new Mutex(false, "Local\\BriririoCloudDesktop"))
+    using (Mutex mutex = new Mutex(false, "Local\\BriririoCloudDesktop"))
       Application.Run(window);
   }
 
@@ -321,9 +321,9 @@ internal class Desktop : Form {
     closeControl = MakeCaptionButton("关闭", "\uE8BB", CloseCommand, false);
     taskCrumb = new LinkLabel { AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, LinkBehavior = LinkBehavior.HoverUnderline, LinkColor = Color.FromArgb(26, 104, 75), Visible = false, Font = new Font("Microsoft YaHei UI", 9), AccessibleName = "任务中心" };
     taskCrumb.LinkClicked += async delegate { if (view.CoreWebView2 != null) await view.ExecuteScriptAsync("if(!document.querySelector('dialog[open]'))document.querySelector('#eyebrow a')?.click()"); };
-    crumbName = new Label { AutoEllipsis = true, Visible = false, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(70, 91, 80), Font = taskCrumb.Font };
+    workTitle = new Label { AutoEllipsis = true, Visible = false, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(70, 91, 80), Font = taskCrumb.Font };
     Controls.Add(taskCrumb);
-    Controls.Add(crumbName);
+    Controls.Add(workTitle);
     Resize += delegate { LayoutFrame(); };
     Shown += delegate { LayoutFrame(); };
     Disposed += delegate { frameTips.Dispose(); };
@@ -368,7 +368,7 @@ internal class Desktop : Form {
     taskCrumb.SetBounds(desk, 0, crumb, height);
     // The work title gets whatever width is left before the three caption buttons, never less than
     // zero, and AutoEllipsis trims the rest.
-    crumbName.SetBounds(desk + crumb, 0, Math.Min(TextRenderer.MeasureText(crumbName.Text, crumbName.Font).Width + Scaled(4), Math.Max(0, clientWidth - 3 * buttonWidth - desk - crumb - Scaled(8))), height);
+    workTitle.SetBounds(desk + crumb, 0, Math.Min(TextRenderer.MeasureText(workTitle.Text, workTitle.Font).Width + Scaled(4), Math.Max(0, clientWidth - 3 * buttonWidth - desk - crumb - Scaled(8))), height);
     Invalidate(new Rectangle(0, 0, clientWidth, height));
   }
 
@@ -395,25 +395,25 @@ internal class Desktop : Form {
     closeControl.Text = closeControl.AccessibleName = english ? "Close" : (hant ? "關閉" : "关闭");
     frameTips.SetToolTip(minControl, minControl.AccessibleName);
     frameTips.SetToolTip(closeControl, closeControl.AccessibleName);
-    taskCrumb.Text = deskName; taskCrumb.AccessibleName = deskName; crumbName.Text = "›   " + work;
+    taskCrumb.Text = deskName; taskCrumb.AccessibleName = deskName; workTitle.Text = "›   " + work;
     // The crumb is shown only when the page names a desk.
-    taskCrumb.Visible = crumbName.Visible = deskName.Length > 0;
-    frameTips.SetToolTip(crumbName, work);
+    taskCrumb.Visible = workTitle.Visible = deskName.Length > 0;
+    frameTips.SetToolTip(workTitle, work);
     LayoutFrame();
   }
 
   protected override void OnPaint(PaintEventArgs e) {
     base.OnPaint(e);
     if (!main || taskCrumb == null) return;
-    int height = Scaled(44), desk = RailWidth();
-    using (SolidBrush b = new SolidBrush(pine)) e.Graphics.FillRectangle(b, 0, 0, desk, height);
+    int height = Scaled(44), rail = RailWidth();
+    using (SolidBrush b = new SolidBrush(pine)) e.Graphics.FillRectangle(b, 0, 0, rail, height);
     // In the collapsed rail the icon is centred, and the brand text is drawn only when the rail is
     // wide.
-    int iconSize = Scaled(26), iconX = desk == Scaled(54) ? (desk - iconSize) / 2 : Scaled(17);
+    int iconSize = Scaled(26), iconX = rail == Scaled(54) ? (rail - iconSize) / 2 : Scaled(17);
     e.Graphics.DrawIcon(BrandIcon, new Rectangle(iconX, (height - iconSize) / 2, iconSize, iconSize));
-    if (desk > Scaled(60)) using (Font f = new Font("Microsoft YaHei UI", 11, FontStyle.Bold))
-      TextRenderer.DrawText(e.Graphics, brandLabel, f, new Rectangle(iconX + iconSize + Scaled(8), 0, desk - iconX - iconSize - Scaled(8), height), Color.White, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-    using (Pen line = new Pen(Color.FromArgb(219, 229, 222))) e.Graphics.DrawLine(line, desk, height - 1, ClientSize.Width, height - 1);
+    if (rail > Scaled(60)) using (Font f = new Font("Microsoft YaHei UI", 11, FontStyle.Bold))
+      TextRenderer.DrawText(e.Graphics, brandLabel, f, new Rectangle(iconX + iconSize + Scaled(8), 0, rail - iconX - iconSize - Scaled(8), height), Color.White, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+    using (Pen line = new Pen(Color.FromArgb(219, 229, 222))) e.Graphics.DrawLine(line, rail, height - 1, ClientSize.Width, height - 1);
   }
 
   void SystemCommand(int command) { SendMessage(Handle, 274, (IntPtr)command, IntPtr.Zero); }
