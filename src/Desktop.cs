@@ -485,7 +485,7 @@ internal class Desktop : Form {
     base.WndProc(ref m);
     // WM_DPICHANGED: the caption is laid out again at the new scale after the default handler
     // resizes the window.
-    if (m.Msg == 0x2E0 && main) LayoutFrame();
+    if (m.Msg == 0x2E0) LayoutFrame();
   }
 
   static string ProfileDir() {
